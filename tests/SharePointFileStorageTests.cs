@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Talneren.CloudFilePublisher.Tests
@@ -74,7 +75,7 @@ namespace Talneren.CloudFilePublisher.Tests
         }
 
         [Fact]
-        public void LockCheckLeavesAFreeFileFreeAndThrowsWhenItIsCheckedOut()
+        public async Task LockCheckLeavesAFreeFileFreeAndThrowsWhenItIsCheckedOut()
         {
             var storage = WithTwoVersions();
 
@@ -85,7 +86,7 @@ namespace Talneren.CloudFilePublisher.Tests
             {
                 otherUser.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "other user");
                 var file = new Uri(_site).AbsolutePath + "/Shared Documents/Account/Acme/report.docx/report_v2.docx";
-                var checkOut = otherUser.PostAsync(_site + "/_api/web/GetFileByServerRelativeUrl('" + file + "')/CheckOut()", null).Result;
+                var checkOut = await otherUser.PostAsync(_site + "/_api/web/GetFileByServerRelativeUrl('" + file + "')/CheckOut()", null);
                 Assert.True(checkOut.IsSuccessStatusCode);
             }
             Assert.Throws<WebException>(() => storage.IsFileLockedInStorage("report.docx", 2, "/Account/Acme/report.docx/"));
