@@ -59,7 +59,9 @@ namespace Talneren.CloudFilePublisher.Stubs
         {
             var request = context.Request;
             var path = Uri.UnescapeDataString(request.RawUrl.Split('?')[0]);
-            var token = (request.Headers["Authorization"] ?? "").Split(' ', 2);
+            var authorization = (request.Headers["Authorization"] ?? "").Split(' ', 2);
+            var user = authorization.Length == 2 && authorization[0].Equals("bearer", StringComparison.OrdinalIgnoreCase)
+                ? authorization[1].Trim() : "";
             byte[] body;
             using (var ms = new MemoryStream())
             {
@@ -68,7 +70,7 @@ namespace Talneren.CloudFilePublisher.Stubs
             }
 
             Reply reply;
-            if (token.Length < 2 || !token[0].Equals("bearer", StringComparison.OrdinalIgnoreCase) || token[1].Trim() == "")
+            if (user == "")
                 reply = Status(HttpStatusCode.Unauthorized);
             else
                 lock (_lock)
@@ -76,7 +78,7 @@ namespace Talneren.CloudFilePublisher.Stubs
                     try
                     {
                         if (path.StartsWith("/v1.0/"))
-                            reply = AnswerGraph(request.HttpMethod, path.Substring("/v1.0/".Length), token[1].Trim(), body);
+                            reply = AnswerGraph(request.HttpMethod, path.Substring("/v1.0/".Length), user, body);
                         else if (path.Contains("/_api/web/"))
                             reply = AnswerSharePoint(request.HttpMethod, path, body);
                         else

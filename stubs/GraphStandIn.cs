@@ -19,10 +19,10 @@ namespace Talneren.CloudFilePublisher.Stubs
         private readonly Dictionary<string, string> _drives = new Dictionary<string, string>();
         private readonly Dictionary<string, DriveItem> _items = new Dictionary<string, DriveItem>();
 
-        private Reply AnswerGraph(string method, string path, string token, byte[] body)
+        private Reply AnswerGraph(string method, string path, string user, byte[] body)
         {
-            if (!_drives.TryGetValue(token, out var myDrive))
-                _drives[token] = myDrive = NewId();
+            if (!_drives.TryGetValue(user, out var myDrive))
+                _drives[user] = myDrive = NewId();
             Match m;
 
             if (method == "PUT" && (m = Regex.Match(path, "^me/drive/root:/(.+):/content$")).Success)
