@@ -14,40 +14,44 @@ namespace Talneren.CloudFilePublisher.Stubs
         private readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
         private readonly HashSet<string> _checkedOut = new HashSet<string>();
 
+        /// <summary>A quoted OData string literal, in which '' stands for one apostrophe.</summary>
+        private const string Literal = "'((?:[^']|'')*)'";
+
         private Reply AnswerSharePoint(string method, string path, byte[] body)
         {
             var at = path.IndexOf("/_api/web/");
             _folders.Add(path.Substring(0, at) + "/Shared Documents");
             var call = method + " " + path.Substring(at + "/_api/web/".Length);
-            Match m;
+            Match m = null;
+            string Arg(int group) => m.Groups[group].Value.Replace("''", "'");
 
-            if ((m = Regex.Match(call, @"^POST GetFolderByServerRelativeUrl\('(.*)'\)$")).Success)
-                return _folders.Contains(m.Groups[1].Value) ? Json(new { ServerRelativeUrl = m.Groups[1].Value }) : Status(HttpStatusCode.NotFound);
-            if ((m = Regex.Match(call, @"^POST folders/AddUsingPath\(DecodedUrl='(.*)'\)$")).Success)
+            if ((m = Regex.Match(call, @"^POST GetFolderByServerRelativeUrl\(" + Literal + @"\)$")).Success)
+                return _folders.Contains(Arg(1)) ? Json(new { ServerRelativeUrl = Arg(1) }) : Status(HttpStatusCode.NotFound);
+            if ((m = Regex.Match(call, @"^POST folders/AddUsingPath\(DecodedUrl=" + Literal + @"\)$")).Success)
             {
-                var folder = m.Groups[1].Value;
+                var folder = Arg(1);
                 if (!_folders.Contains(folder.Substring(0, Math.Max(0, folder.LastIndexOf('/')))))
                     return Status(HttpStatusCode.NotFound);
                 _folders.Add(folder);
                 return Json(new { ServerRelativeUrl = folder });
             }
-            if ((m = Regex.Match(call, @"^POST GetFolderByServerRelativeUrl\('(.*)'\)/Files/add\(url='(.*)',overwrite=(true|false)\)$")).Success)
+            if ((m = Regex.Match(call, @"^POST GetFolderByServerRelativeUrl\(" + Literal + @"\)/Files/add\(url=" + Literal + @",overwrite=(true|false)\)$")).Success)
             {
-                var file = m.Groups[1].Value + "/" + m.Groups[2].Value;
-                if (!_folders.Contains(m.Groups[1].Value))
+                var file = Arg(1) + "/" + Arg(2);
+                if (!_folders.Contains(Arg(1)))
                     return Status(HttpStatusCode.NotFound);
                 if (_files.ContainsKey(file) && m.Groups[3].Value == "false")
                     return Status(HttpStatusCode.Conflict);
                 _files[file] = body;
-                return Json(new { Name = m.Groups[2].Value, ServerRelativeUrl = file, LinkingUrl = new Uri(new Uri(BaseUrl), file).AbsoluteUri });
+                return Json(new { Name = Arg(2), ServerRelativeUrl = file, LinkingUrl = new Uri(new Uri(BaseUrl), file).AbsoluteUri });
             }
-            if ((m = Regex.Match(call, @"^GET GetFolderByServerRelativeUrl\('(.*)'\)/Files\('(.*)'\)/\$value$")).Success)
-                return _files.TryGetValue(m.Groups[1].Value + "/" + m.Groups[2].Value, out var content) ? Bytes(content) : Status(HttpStatusCode.NotFound);
+            if ((m = Regex.Match(call, @"^GET GetFolderByServerRelativeUrl\(" + Literal + @"\)/Files\(" + Literal + @"\)/\$value$")).Success)
+                return _files.TryGetValue(Arg(1) + "/" + Arg(2), out var content) ? Bytes(content) : Status(HttpStatusCode.NotFound);
 
-            m = Regex.Match(call, @"^(\w+) GetFileByServerRelativeUrl\('(.*)'\)(/\w+\(\))?$");
-            if (!m.Success || !_files.ContainsKey(m.Groups[2].Value))
+            m = Regex.Match(call, @"^(\w+) GetFileByServerRelativeUrl\(" + Literal + @"\)(/\w+\(\))?$");
+            if (!m.Success || !_files.ContainsKey(Arg(2)))
                 return Status(HttpStatusCode.NotFound);
-            var target = m.Groups[2].Value;
+            var target = Arg(2);
             switch (m.Groups[1].Value + m.Groups[3].Value)
             {
                 case "DELETE":
