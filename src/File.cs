@@ -15,7 +15,7 @@ namespace Talneren.CloudFilePublisher
         public string Name { get; set; }
 
         [JsonProperty(PropertyName = "size")]
-        public int Size { get; set; }
+        public long Size { get; set; }
 
         /// <summary>
         /// Graph's parentReference carries the id of the drive holding the item, which later calls
