@@ -65,7 +65,7 @@ namespace Talneren.CloudFilePublisher
             // Only the name is patched, so the item stays in its folder.
             WriteToRequest(System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { name = fileName })), request);
 
-            request.GetResponse();
+            request.GetResponse().Dispose();
         }
 
         public byte[] DownloadFileFromPersonalStorage(string fileId)

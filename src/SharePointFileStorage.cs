@@ -200,11 +200,11 @@ namespace Talneren.CloudFilePublisher
       }
       catch (WebException ex)
       {
-        HttpWebResponse response = ex.Response as HttpWebResponse;
-        if (response != null && response.StatusCode == HttpStatusCode.NotFound)
-        {
-            return false;
-        }
+        using (HttpWebResponse response = ex.Response as HttpWebResponse)
+          if (response != null && response.StatusCode == HttpStatusCode.NotFound)
+          {
+              return false;
+          }
                 return false;
             }
             return true;
@@ -307,8 +307,7 @@ namespace Talneren.CloudFilePublisher
             request.Accept = "application/json;odata=verbose";
             request.Headers.Add("Authorization", "Bearer " + this._accessToken);
 
-            // The response is neither disposed nor read.
-            request.GetResponse();
+            request.GetResponse().Dispose();
             UnlockInStorage(fileName, path);
         }
 
@@ -320,7 +319,7 @@ namespace Talneren.CloudFilePublisher
             request.Accept = "application/json;odata=verbose";
             request.Headers.Add("Authorization", "Bearer " + this._accessToken);
 
-            request.GetResponse();
+            request.GetResponse().Dispose();
         }
 
         public void RenameFile(string storageId, string fileId, string fileName)
@@ -329,7 +328,7 @@ namespace Talneren.CloudFilePublisher
             request.ContentType = "application/json; charset=UTF-8";
             WriteToRequest(System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { name = fileName })), request);
 
-            request.GetResponse();
+            request.GetResponse().Dispose();
         }
 
         public byte[] DownloadFileFromPersonalStorage(string fileId)

@@ -91,6 +91,9 @@ namespace Talneren.CloudFilePublisher.Stubs
                     }
                 }
 
+            // One request a connection, so that a connection the client keeps open is one whose
+            // response it has not disposed.
+            context.Response.KeepAlive = false;
             context.Response.StatusCode = (int)reply.Code;
             context.Response.ContentType = reply.ContentType;
             context.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);

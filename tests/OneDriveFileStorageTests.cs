@@ -1,9 +1,15 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Text;
+using System.Threading;
 using Talneren.CloudFilePublisher.Stubs;
 using Xunit;
+
+// One test at a time, so that each counts only its own connections to the stand-in.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Talneren.CloudFilePublisher.Tests
 {
@@ -25,6 +31,19 @@ namespace Talneren.CloudFilePublisher.Tests
             : new SharePointFileStorage(token, StandIn.BaseUrl + "sites/team", new Uri(StandIn.BaseUrl + "sites/team"));
 
         private static string NewUser() => Guid.NewGuid().ToString("N");
+
+        /// <summary>
+        /// This process's connections to the stand-in that it has not closed a moment after the
+        /// last call: the stand-in closes each after one reply, and a response that is not
+        /// disposed keeps its connection.
+        /// </summary>
+        internal static int OpenConnections()
+        {
+            Thread.Sleep(200);
+            var port = new Uri(StandIn.BaseUrl).Port;
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Count(c => c.RemoteEndPoint.Port == port && (c.State == TcpState.Established || c.State == TcpState.CloseWait));
+        }
 
         [Theory, MemberData(nameof(Storages))]
         public void UploadedFileComesBackFromPersonalStorage(string kind)
@@ -51,9 +70,11 @@ namespace Talneren.CloudFilePublisher.Tests
         {
             var user = NewUser();
             var uploaded = new OneDriveFileStorage(user).UploadFile("figures.txt", Content);
+            var open = OpenConnections();
 
             Storage(kind, user).RenameFile(uploaded.DriveId, uploaded.Id, "renamed.txt");
 
+            Assert.True(OpenConnections() <= open);
             Assert.Equal(uploaded.Id, new OneDriveFileStorage(user).UploadFile("renamed.txt", Content).Id);
         }
 

@@ -31,12 +31,14 @@ namespace Talneren.CloudFilePublisher.Tests
         public void UploadsVersionsIntoEntityFoldersAndReadsEachBack()
         {
             var storage = NewStorage();
+            var open = OneDriveFileStorageTests.OpenConnections();
             var link1 = storage.UploadExternalFile("report.docx", Version1, Version1.Length, "Account", "Acme", 1);
             var link2 = storage.UploadExternalFile("report.docx", Version2, Version2.Length, "Account", "Acme", 2);
 
             Assert.StartsWith("http", link1);
             Assert.StartsWith("http", link2);
             Assert.NotEqual(link1, link2);
+            Assert.True(OneDriveFileStorageTests.OpenConnections() <= open);
             Assert.Equal(Version1, storage.GetExternalFileBytes("report.docx", "/Account/Acme/report.docx", 1));
             Assert.Equal(Version2, storage.GetExternalFileBytes("report.docx", "/Account/Acme/report.docx", 2));
         }
@@ -78,9 +80,11 @@ namespace Talneren.CloudFilePublisher.Tests
         public async Task LockCheckLeavesAFreeFileFreeAndThrowsWhenItIsCheckedOut()
         {
             var storage = WithTwoVersions();
+            var open = OneDriveFileStorageTests.OpenConnections();
 
             storage.IsFileLockedInStorage("report.docx", 2, "/Account/Acme/report.docx/");
             storage.IsFileLockedInStorage("report.docx", 2, "/Account/Acme/report.docx/");
+            Assert.True(OneDriveFileStorageTests.OpenConnections() <= open);
 
             using (var otherUser = new HttpClient())
             {
