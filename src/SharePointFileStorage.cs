@@ -38,7 +38,7 @@ namespace Talneren.CloudFilePublisher
             // filePath is joined directly to fileName, so it must end with "/" when not empty.
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_siteUrl +
                 "/_api/web/GetFileByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents/" +
-                filePath + fileName + "')");
+                (filePath + fileName).Replace("'", "''") + "')");
             request.Method = "DELETE";
             request.Accept = "application/json";
             request.Headers.Add("Authorization", "Bearer " + this._accessToken);
@@ -68,8 +68,8 @@ namespace Talneren.CloudFilePublisher
             fileName = PrepareFileName(fileName, version);
             string queryString = _siteUrl +
                 "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents" +
-                path + "')/Files('" +
-                fileName + "')/$value";
+                path.Replace("'", "''") + "')/Files('" +
+                fileName.Replace("'", "''") + "')/$value";
 
             var webClient = new WebClient();
             webClient.Headers["Authorization"] = "bearer " + _accessToken;
@@ -96,8 +96,8 @@ namespace Talneren.CloudFilePublisher
         {
             string queryString = _siteUrl +
                 "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents/" + 
-                filePath + "')/Files('" +
-                PrepareFileName(fileName, fileNumber) + "')/$value";
+                filePath.Replace("'", "''") + "')/Files('" +
+                PrepareFileName(fileName, fileNumber).Replace("'", "''") + "')/$value";
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(queryString);
             request.Method = "GET";
@@ -134,7 +134,7 @@ namespace Talneren.CloudFilePublisher
         {
             string queryString = _siteUrl + 
                 "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents')/Files/add(url='" +
-                fileName + "',overwrite=true)";
+                fileName.Replace("'", "''") + "',overwrite=true)";
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(queryString);
             request.Method = "POST";
             // WriteToRequest resets ContentLength to the array length, so size does not decide how
@@ -186,7 +186,7 @@ namespace Talneren.CloudFilePublisher
     /// </summary>
     private bool GetIsFoldersExist(string path)
     {
-      HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents/" + path + "')");
+      HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents/" + path.Replace("'", "''") + "')");
       request.Method = "POST";
       request.ContentLength = 0;
       request.Accept = "application/json";
@@ -230,7 +230,7 @@ namespace Talneren.CloudFilePublisher
                 }
                 if (!GetIsFoldersExist(joinedFolders))
                 {
-                    CreateFolder(_siteUrl + "/_api/web/folders/AddUsingPath(DecodedUrl='" + _uri.AbsolutePath + "/Shared Documents/" + joinedFolders + "')");
+                    CreateFolder(_siteUrl + "/_api/web/folders/AddUsingPath(DecodedUrl='" + _uri.AbsolutePath + "/Shared Documents/" + joinedFolders.Replace("'", "''") + "')");
                 }
             }
             // Returns the deepest path, "A/B/file.ext", which becomes the folder the versions are
@@ -244,8 +244,8 @@ namespace Talneren.CloudFilePublisher
             var folderPath = CreateFolders(entitySchemaName, parentEntityName, fileName);
             fileName = PrepareFileName(fileName,versionNumber);
             string queryString = _siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath +
-                "/Shared Documents/" + folderPath + "')/Files/add(url='" +
-                fileName + "',overwrite=true)";
+                "/Shared Documents/" + folderPath.Replace("'", "''") + "')/Files/add(url='" +
+                fileName.Replace("'", "''") + "',overwrite=true)";
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(queryString);
             request.Method = "POST";
             request.ContentLength = size;
@@ -301,7 +301,7 @@ namespace Talneren.CloudFilePublisher
         {
             // The versioned name is passed on, so UnlockInStorage must not add the suffix again.
             fileName = PrepareFileName(fileName, version);
-            var request = (HttpWebRequest)WebRequest.Create(_siteUrl + "/_api/web/GetFileByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents" + path + fileName + "')/CheckOut()");
+            var request = (HttpWebRequest)WebRequest.Create(_siteUrl + "/_api/web/GetFileByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents" + (path + fileName).Replace("'", "''") + "')/CheckOut()");
             request.Method = "POST";
             request.ContentLength = 0;
             request.Accept = "application/json;odata=verbose";
@@ -313,7 +313,7 @@ namespace Talneren.CloudFilePublisher
 
         public void UnlockInStorage(string fileName, string path)
         {
-            var request = (HttpWebRequest)WebRequest.Create(_siteUrl + "/_api/web/GetFileByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents" + path + fileName + "')/UndoCheckOut()");
+            var request = (HttpWebRequest)WebRequest.Create(_siteUrl + "/_api/web/GetFileByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents" + (path + fileName).Replace("'", "''") + "')/UndoCheckOut()");
             request.Method = "POST";
             request.ContentLength = 0;
             request.Accept = "application/json;odata=verbose";

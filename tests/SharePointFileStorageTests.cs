@@ -44,6 +44,24 @@ namespace Talneren.CloudFilePublisher.Tests
         }
 
         [Fact]
+        public void ANameWithAnApostropheWorksInEachJob()
+        {
+            var storage = NewStorage();
+            var stream = new MemoryStream();
+
+            storage.UploadExternalFile("owner's report.docx", Version1, Version1.Length, "Account", "Acme", 1);
+            storage.UploadLargeExternalFile("owner's archive_v1.zip", Version2, Version2.Length);
+            storage.GetExternalFile("owner's report.docx", 1, "Account/Acme/owner's report.docx", new BinaryWriter(stream));
+            storage.IsFileLockedInStorage("owner's report.docx", 1, "/Account/Acme/owner's report.docx/");
+
+            Assert.Equal(Version1, stream.ToArray());
+            Assert.Equal(Version1, storage.GetExternalFileBytes("owner's report.docx", "/Account/Acme/owner's report.docx", 1));
+            Assert.Equal(Version2, storage.GetExternalFileBytes("owner's archive.zip", "", 1));
+            storage.DeleteExternalFile("owner's report_v1.docx", "Account/Acme/owner's report.docx/");
+            Assert.Throws<WebException>(() => storage.GetExternalFileBytes("owner's report.docx", "/Account/Acme/owner's report.docx", 1));
+        }
+
+        [Fact]
         public void WritesAVersionIntoABinaryWriter()
         {
             var stream = new MemoryStream();
