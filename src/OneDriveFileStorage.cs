@@ -24,8 +24,8 @@ namespace Talneren.CloudFilePublisher
         public UploadResult UploadFile(string fileName, byte[] byteArray)
         {
             // The path form root:/name:/content creates or replaces a file at the drive root;
-            // fileName is not URL-encoded, so reserved characters change the path.
-            var request = CreateRequest($"https://graph.microsoft.com/v1.0/me/drive/root:/{fileName}:/content", "PUT");
+            // fileName is URL-encoded, so reserved characters stay part of the name.
+            var request = CreateRequest($"https://graph.microsoft.com/v1.0/me/drive/root:/{Uri.EscapeDataString(fileName)}:/content", "PUT");
             WriteToRequest(byteArray, request);
 
             using (var stream = request.GetResponse().GetResponseStream())
