@@ -180,31 +180,31 @@ namespace Talneren.CloudFilePublisher
             }
         }
 
-    /// <summary>
-    /// Any failure, not only 404, counts as "does not exist", so the caller then tries to create
-    /// the folder.
-    /// </summary>
-    private bool GetIsFoldersExist(string path)
-    {
-      HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents/" + path.Replace("'", "''") + "')");
-      request.Method = "POST";
-      request.ContentLength = 0;
-      request.Accept = "application/json";
-      request.Headers.Add("Authorization", "Bearer " + this._accessToken);
-
-      try
-      {
-        using (var r = request.GetResponse())
+        /// <summary>
+        /// Any failure, not only 404, counts as "does not exist", so the caller then tries to create
+        /// the folder.
+        /// </summary>
+        private bool GetIsFoldersExist(string path)
         {
-        }
-      }
-      catch (WebException ex)
-      {
-        using (HttpWebResponse response = ex.Response as HttpWebResponse)
-          if (response != null && response.StatusCode == HttpStatusCode.NotFound)
-          {
-              return false;
-          }
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents/" + path.Replace("'", "''") + "')");
+            request.Method = "POST";
+            request.ContentLength = 0;
+            request.Accept = "application/json";
+            request.Headers.Add("Authorization", "Bearer " + this._accessToken);
+
+            try
+            {
+                using (var r = request.GetResponse())
+                {
+                }
+            }
+            catch (WebException ex)
+            {
+                using (HttpWebResponse response = ex.Response as HttpWebResponse)
+                    if (response != null && response.StatusCode == HttpStatusCode.NotFound)
+                    {
+                        return false;
+                    }
                 return false;
             }
             return true;
