@@ -49,7 +49,7 @@ namespace Talneren.CloudFilePublisher
                 {
                     Stream stream = response.GetResponseStream();
                     StreamReader sr = new StreamReader(stream);
-                    string result = sr.ReadToEnd();
+                    sr.ReadToEnd();
                 }
             }
             catch (Exception e)
@@ -150,7 +150,7 @@ namespace Talneren.CloudFilePublisher
                 {
                     Stream stream = response.GetResponseStream();
                     StreamReader sr = new StreamReader(stream);
-                    string result = sr.ReadToEnd();
+                    sr.ReadToEnd();
                 }
             }
             catch (Exception e)
@@ -194,7 +194,7 @@ namespace Talneren.CloudFilePublisher
 
             try
             {
-                using (var r = request.GetResponse())
+                using (request.GetResponse())
                 {
                 }
             }
