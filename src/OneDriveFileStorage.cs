@@ -108,9 +108,9 @@ namespace Talneren.CloudFilePublisher
             }
         }
 
-        private HttpWebRequest CreateRequest(string action, string method)
+        private HttpWebRequest CreateRequest(string url, string method)
         {
-            var request = (HttpWebRequest)WebRequest.Create(action);
+            var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
             request.Headers["Authorization"] = "bearer " + this._accessToken;
 

@@ -66,14 +66,14 @@ namespace Talneren.CloudFilePublisher
         public byte[] GetExternalFileBytes(string fileName, string path, int version)
         {
             fileName = PrepareFileName(fileName, version);
-            string queryString = _siteUrl +
+            string url = _siteUrl +
                 "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents" +
                 path.Replace("'", "''") + "')/Files('" +
                 fileName.Replace("'", "''") + "')/$value";
 
             var webClient = new WebClient();
             webClient.Headers["Authorization"] = "bearer " + _accessToken;
-            return webClient.DownloadData(queryString);
+            return webClient.DownloadData(url);
         }
 
         /// <summary>
@@ -94,12 +94,12 @@ namespace Talneren.CloudFilePublisher
         /// </summary>
         public void GetExternalFile(string fileName, int fileNumber, string filePath, BinaryWriter binaryWriter)
         {
-            string queryString = _siteUrl +
+            string url = _siteUrl +
                 "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents/" + 
                 filePath.Replace("'", "''") + "')/Files('" +
                 PrepareFileName(fileName, fileNumber).Replace("'", "''") + "')/$value";
 
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(queryString);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "GET";
             request.Accept = "application/json";
             request.Headers.Add("Authorization", "Bearer " + this._accessToken);
@@ -132,10 +132,10 @@ namespace Talneren.CloudFilePublisher
         /// </summary>
         public void UploadLargeExternalFile(string fileName, byte[] byteArray, int size)
         {
-            string queryString = _siteUrl + 
+            string url = _siteUrl + 
                 "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath + "/Shared Documents')/Files/add(url='" +
                 fileName.Replace("'", "''") + "',overwrite=true)";
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(queryString);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST";
             // WriteToRequest resets ContentLength to the array length, so size does not decide how
             // many bytes are sent.
@@ -243,10 +243,10 @@ namespace Talneren.CloudFilePublisher
             // Folders must exist before Files/add, which does not create missing parents.
             var folderPath = CreateFolders(entitySchemaName, parentEntityName, fileName);
             fileName = PrepareFileName(fileName,versionNumber);
-            string queryString = _siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath +
+            string url = _siteUrl + "/_api/web/GetFolderByServerRelativeUrl('" + _uri.AbsolutePath +
                 "/Shared Documents/" + folderPath.Replace("'", "''") + "')/Files/add(url='" +
                 fileName.Replace("'", "''") + "',overwrite=true)";
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(queryString);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST";
             request.ContentLength = size;
             request.Accept = "application/json";
@@ -368,9 +368,9 @@ namespace Talneren.CloudFilePublisher
             }
         }
 
-        private HttpWebRequest CreateRequest(string action, string method)
+        private HttpWebRequest CreateRequest(string url, string method)
         {
-            var request = (HttpWebRequest)WebRequest.Create(action);
+            var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
             request.Headers["Authorization"] = "bearer " + this._accessToken;
 
