@@ -217,16 +217,16 @@ namespace Talneren.CloudFilePublisher
         /// </summary>
         private string CreateFolders(string entitySchemaName, string parentEntityName, string fileName)
         {
-            var arr = new List<string>() { entitySchemaName, parentEntityName, fileName };
+            var folderNames = new List<string>() { entitySchemaName, parentEntityName, fileName };
             string joinedFolders = "";
-            for (int i = 0; i < arr.Count;i++)
+            for (int i = 0; i < folderNames.Count;i++)
             {
-                joinedFolders = arr[i];
+                joinedFolders = folderNames[i];
                 if (i > 0)
                 {
-                    joinedFolders = arr[i-1] + "/" + joinedFolders;
+                    joinedFolders = folderNames[i-1] + "/" + joinedFolders;
                     if (i > 1 )
-                        joinedFolders = arr[0] + "/" +joinedFolders;
+                        joinedFolders = folderNames[0] + "/" +joinedFolders;
                 }
                 if (!GetIsFoldersExist(joinedFolders))
                 {
